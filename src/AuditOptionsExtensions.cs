@@ -52,7 +52,7 @@ internal static class AuditOptionsExtensions
         HeartbeatsRunner.Initialize(auditOptions);
     }
 
-    private static OpenTelemetryLoggerOptions AddAuditExporter(
+    internal static OpenTelemetryLoggerOptions AddAuditExporter(
         this OpenTelemetryLoggerOptions options, AuditOptions auditOptions)
     {
         var auditLogExporter = new AuditLogExporter(auditOptions);
@@ -62,7 +62,7 @@ internal static class AuditOptionsExtensions
         return options.AddProcessor(new ReentrantExportProcessor<LogRecord>(auditLogExporter));
     }
 
-    private static Action<GenevaExporterOptions> MapAuditOptionsToGenevaExporterOptions(AuditOptions auditOptions)
+    internal static Action<GenevaExporterOptions> MapAuditOptionsToGenevaExporterOptions(AuditOptions auditOptions)
     {
         return exporterOptions =>
         {
