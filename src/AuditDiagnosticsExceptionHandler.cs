@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.Json;
-using Microsoft.Extensions.Logging;
 
 namespace OpenTelemetry.Audit.Geneva;
 
@@ -44,13 +42,11 @@ internal static class AuditDiagnosticsExceptionHandler
             try
             {
                 AuditExporterEventSource.Log.EmitErrorEvent(exception);
-                var fields = new Dictionary<string, string>
+                DiagnosticFactory.Log(AuditType.Diagnostic, new Dictionary<string, string>
                 {
                     ["ExceptionType"] = typeof(T).FullName,
                     ["Message"] = exception.Message,
-                };
-                DiagnosticFactory.CreateLogger(AuditType.Diagnostic)
-                    .LogError("{CustomData}", JsonSerializer.Serialize(fields));
+                });
             }
             finally
             {

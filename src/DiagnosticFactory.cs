@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using OpenTelemetry.Exporter.Geneva;
@@ -56,6 +57,14 @@ internal static class DiagnosticFactory
     internal static ILogger CreateLogger(string auditType)
     {
         return Factory?.CreateLogger(auditType) ?? NullLogger.Instance;
+    }
+
+    /// <summary>
+    /// Logs one record of the audit type, its fields written as one JSON string under CustomData.
+    /// </summary>
+    internal static void Log(string auditType, IDictionary<string, string> fields)
+    {
+        CreateLogger(auditType).LogInformation("{CustomData}", JsonSerializer.Serialize(fields));
     }
 
     internal static void Dispose()

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Threading;
-using Microsoft.Extensions.Logging;
 
 namespace OpenTelemetry.Audit.Geneva;
 
@@ -70,7 +68,7 @@ internal static class HeartbeatsRunner
         var auditOptions = (AuditOptions)state;
         try
         {
-            var fields = new Dictionary<string, string>
+            DiagnosticFactory.Log(AuditType.Heartbeat, new Dictionary<string, string>
             {
                 [AuditSchema.AssetIdentity] = Utils.GetAssetIdentity(auditOptions.Destination),
                 [AuditSchema.AuditVersion] = typeof(HeartbeatsRunner).Assembly.GetName().Version?.ToString(),
@@ -78,9 +76,7 @@ internal static class HeartbeatsRunner
                 [AuditSchema.Language] = "C#",
                 [AuditSchema.Destination] = auditOptions.Destination.ToString(),
                 [AuditSchema.Service] = auditOptions.ServiceId?.ToString(),
-            };
-            DiagnosticFactory.CreateLogger(AuditType.Heartbeat)
-                .LogInformation("{CustomData}", JsonSerializer.Serialize(fields));
+            });
         }
         // A timer callback that throws would end the process.
         catch (Exception ex)
