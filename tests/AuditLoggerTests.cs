@@ -131,6 +131,47 @@ public class AuditLoggerTests
     }
 
     [Fact]
+    public void SecurityEvent_ReportsEachRecordWithItsFieldsAtTheirIndexes()
+    {
+        // The Win32 stand-in appends each event to this file: source name, audit id, then the
+        // parameters, so the parameter at map index i is column i + 2.
+        File.Delete("security-events.log");
+        using var listener = new SocketListener();
+        using (var factory = AuditLoggerFactory.Create(AuditOptions.DefaultForSecurityEvent))
+        {
+            var record = NewRecord();
+            record.CustomData = new Dictionary<string, object> { ["Size"] = 42 };
+            factory.CreateDataPlaneLogger().LogAudit(record);
+            factory.CreateControlPlaneLogger().LogAudit(NewRecord("ListContainers"));
+        }
+
+        var events = File.ReadAllLines("security-events.log").Select(line => line.Split('\t')).ToList();
+        Assert.Equal(2, events.Count);
+        Assert.Equal(new[] { "OpenTelemetry.Audit.Geneva", "1", "", "4.0", "AsmAuditDP" }, events[0][..5]);
+        Assert.Equal("{\"Size\":42}", events[0][9]);
+        Assert.Equal("ReadBlob", events[0][10]);
+        Assert.Equal("[\"Other\"]", events[0][11]);
+        Assert.Equal("10.1.2.3", events[0][17]);
+        Assert.Equal("Read", events[0][21]);
+        Assert.Equal(new[] { "OpenTelemetry.Audit.Geneva", "2", "", "4.0", "AsmAuditCP" }, events[1][..5]);
+        Assert.Equal("", events[1][9]);
+        Assert.Equal("ListContainers", events[1][10]);
+    }
+
+    [Fact]
+    public void SecurityEvent_AnExportFailureIsThrownByLogAudit()
+    {
+        using var listener = new SocketListener();
+        using var factory = AuditLoggerFactory.Create(options =>
+        {
+            AuditOptions.DefaultForSecurityEvent(options);
+            options.PrepopulatedFields = new Dictionary<string, object>();
+        });
+
+        Assert.Throws<KeyNotFoundException>(() => factory.CreateDataPlaneLogger().LogAudit(NewRecord()));
+    }
+
+    [Fact]
     public void Validation_AnInvalidRecordThrowsAndIsNotSent()
     {
         using var listener = new SocketListener();
