@@ -74,6 +74,24 @@ public class AuditLoggerTests
     }
 
     [Fact]
+    public void Etw_WritesAControlPlaneRecordAsAnEventOfTheOpenTelemetrySession()
+    {
+        using var listener = new SocketListener();
+        using var session = new EtwSessionListener();
+        using var factory = AuditLoggerFactory.Create(AuditOptions.DefaultForEtw);
+
+        factory.CreateControlPlaneLogger().LogAudit(NewRecord("ListContainers"));
+
+        var (table, line) = Assert.Single(session.Events);
+        Assert.Equal("AsmAuditCP", table);
+        var record = JsonDocument.Parse(line).RootElement;
+        Assert.Equal("AsmAuditCP", record.GetProperty(".name").GetString());
+        Assert.True(record.TryGetProperty("AssetIdentity", out _));
+        Assert.Equal("ListContainers", record.GetProperty("OperationName").GetString());
+        Assert.Equal("{\"UPN\":[{\"Identity\":\"alice@contoso.com\"}]}", record.GetProperty("CallerIdentities").GetString());
+    }
+
+    [Fact]
     public void Heartbeats_AreSentEveryIntervalAfterTheFirstLogAudit()
     {
         using var listener = new SocketListener();
@@ -224,6 +242,27 @@ public class AuditLoggerTests
 
     private static void Add(AuditRecord record, CallerIdentityType type, string identity)
         => record.CallerIdentities[type] = new List<CallerIdentityEntry> { new() { Identity = identity } };
+
+    private sealed class EtwSessionListener : EventListener
+    {
+        public List<(string Table, string Line)> Events { get; } = new();
+
+        protected override void OnEventSourceCreated(EventSource eventSource)
+        {
+            if (eventSource.Name == "OpenTelemetry")
+            {
+                EnableEvents(eventSource, EventLevel.Verbose);
+            }
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs eventData)
+        {
+            lock (Events)
+            {
+                Events.Add((eventData.EventName, eventData.Payload[0]?.ToString()));
+            }
+        }
+    }
 
     private sealed class ErrorEventListener : EventListener
     {

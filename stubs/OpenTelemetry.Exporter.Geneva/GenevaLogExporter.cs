@@ -1,12 +1,16 @@
 // Stand-in for the log exporter of the Geneva exporter package, which is not served here. It
-// writes each record whose category TableNameMappings maps as one JSON line to the Unix domain
-// socket that the connection string names: the table name, the time, the prepopulated fields and
-// the record's attributes.
+// writes each record whose category TableNameMappings maps as one JSON line: the table name, the
+// time, the prepopulated fields and the record's attributes. "Endpoint=unix:PATH" sends the line to
+// that Unix domain socket; "EtwSession=NAME" writes it as one event, named after the table, of the
+// EventSource NAME, which here reaches in-process EventListeners.
 using System;
 using System.Buffers;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics.Tracing;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using OpenTelemetry.Logs;
@@ -19,8 +23,15 @@ internal sealed class GenevaLogExporter : BaseExporter<LogRecord>
 
     private static readonly JsonWriterOptions WriterOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
+    /// <summary>
+    /// One EventSource per session name for the process, shared by the exporters that name it, as
+    /// two live EventSources may not share a name.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, EventSource> EtwSessions = new();
+
     private readonly GenevaExporterOptions options;
     private readonly string socketPath;
+    private readonly EventSource etwSession;
     private Socket socket;
 
     public GenevaLogExporter(GenevaExporterOptions options)
@@ -31,12 +42,18 @@ internal sealed class GenevaLogExporter : BaseExporter<LogRecord>
             .Select(part => part.Split('=', 2))
             .ToDictionary(pair => pair[0].Trim(), pair => pair.Length > 1 ? pair[1].Trim() : string.Empty);
 
-        if (!settings.TryGetValue("Endpoint", out var endpoint) || !endpoint.StartsWith(UnixEndpointPrefix, StringComparison.Ordinal))
+        if (settings.TryGetValue("EtwSession", out var session))
+        {
+            this.etwSession = EtwSessions.GetOrAdd(session, name => new EventSource(name));
+        }
+        else if (settings.TryGetValue("Endpoint", out var endpoint) && endpoint.StartsWith(UnixEndpointPrefix, StringComparison.Ordinal))
+        {
+            this.socketPath = endpoint.Substring(UnixEndpointPrefix.Length);
+        }
+        else
         {
             throw new ArgumentException($"Unsupported connection string: {options.ConnectionString}");
         }
-
-        this.socketPath = endpoint.Substring(UnixEndpointPrefix.Length);
     }
 
     public override ExportResult Export(in Batch<LogRecord> batch)
@@ -48,6 +65,14 @@ internal sealed class GenevaLogExporter : BaseExporter<LogRecord>
                 continue;
             }
 
+            var line = this.Serialize(record, tableName);
+            if (this.etwSession != null)
+            {
+                this.etwSession.Write(tableName, new { Record = Encoding.UTF8.GetString(line.WrittenSpan) });
+                continue;
+            }
+
+            line.Write("\n"u8);
             try
             {
                 if (this.socket == null)
@@ -56,7 +81,7 @@ internal sealed class GenevaLogExporter : BaseExporter<LogRecord>
                     this.socket.Connect(new UnixDomainSocketEndPoint(this.socketPath));
                 }
 
-                this.socket.Send(this.Serialize(record, tableName));
+                this.socket.Send(line.WrittenSpan);
             }
             catch (SocketException)
             {
@@ -80,7 +105,7 @@ internal sealed class GenevaLogExporter : BaseExporter<LogRecord>
         base.Dispose(disposing);
     }
 
-    private ReadOnlySpan<byte> Serialize(LogRecord record, string tableName)
+    private ArrayBufferWriter<byte> Serialize(LogRecord record, string tableName)
     {
         var buffer = new ArrayBufferWriter<byte>();
         using (var writer = new Utf8JsonWriter(buffer, WriterOptions))
@@ -104,7 +129,6 @@ internal sealed class GenevaLogExporter : BaseExporter<LogRecord>
             writer.WriteEndObject();
         }
 
-        buffer.Write("\n"u8);
-        return buffer.WrittenSpan;
+        return buffer;
     }
 }
