@@ -40,7 +40,7 @@ public class AuditLoggerTests
     public void Diagnostics_EmitAndThrowEmitsAnErrorEventAndOneRecord()
     {
         using var listener = new SocketListener();
-        using var events = new ErrorEventListener();
+        using var events = new EventCollector();
         using var factory = AuditLoggerFactory.Create(AuditOptions.DefaultForUnixDomainSocket);
         var logger = factory.CreateDataPlaneLogger();
         var record = NewRecord();
@@ -49,7 +49,7 @@ public class AuditLoggerTests
         var ex = Assert.Throws<ArgumentException>(() => logger.LogAudit(record));
         logger.LogAudit(NewRecord("After"));
 
-        Assert.Contains(events.Messages, message => message.Contains(ex.Message));
+        Assert.Contains(events.Events, e => e.EventSource.Name == "OpenTelemetry-Audit-Geneva" && e.Payload[0].ToString().Contains(ex.Message));
         var diagnostic = JsonDocument.Parse(listener.Next("AsmAuditDG").GetProperty("CustomData").GetString()).RootElement;
         Assert.Equal(ex.Message, diagnostic.GetProperty("Message").GetString());
         Assert.Equal("After", listener.Next("AsmAuditDP").GetProperty("OperationName").GetString());
@@ -77,14 +77,14 @@ public class AuditLoggerTests
     public void Etw_WritesAControlPlaneRecordAsAnEventOfTheOpenTelemetrySession()
     {
         using var listener = new SocketListener();
-        using var session = new EtwSessionListener();
+        using var events = new EventCollector();
         using var factory = AuditLoggerFactory.Create(AuditOptions.DefaultForEtw);
 
         factory.CreateControlPlaneLogger().LogAudit(NewRecord("ListContainers"));
 
-        var (table, line) = Assert.Single(session.Events);
-        Assert.Equal("AsmAuditCP", table);
-        var record = JsonDocument.Parse(line).RootElement;
+        var etwEvent = Assert.Single(events.Events, e => e.EventSource.Name == "OpenTelemetry");
+        Assert.Equal("AsmAuditCP", etwEvent.EventName);
+        var record = JsonDocument.Parse((string)etwEvent.Payload[0]).RootElement;
         Assert.Equal("AsmAuditCP", record.GetProperty(".name").GetString());
         Assert.True(record.TryGetProperty("AssetIdentity", out _));
         Assert.Equal("ListContainers", record.GetProperty("OperationName").GetString());
@@ -243,13 +243,21 @@ public class AuditLoggerTests
     private static void Add(AuditRecord record, CallerIdentityType type, string identity)
         => record.CallerIdentities[type] = new List<CallerIdentityEntry> { new() { Identity = identity } };
 
-    private sealed class EtwSessionListener : EventListener
+    /// <summary>
+    /// Collects the error events of the library's event source and every event of the ETW session
+    /// "OpenTelemetry".
+    /// </summary>
+    private sealed class EventCollector : EventListener
     {
-        public List<(string Table, string Line)> Events { get; } = new();
+        public List<EventWrittenEventArgs> Events { get; } = new();
 
         protected override void OnEventSourceCreated(EventSource eventSource)
         {
-            if (eventSource.Name == "OpenTelemetry")
+            if (eventSource.Name == "OpenTelemetry-Audit-Geneva")
+            {
+                EnableEvents(eventSource, EventLevel.Error);
+            }
+            else if (eventSource.Name == "OpenTelemetry")
             {
                 EnableEvents(eventSource, EventLevel.Verbose);
             }
@@ -259,28 +267,7 @@ public class AuditLoggerTests
         {
             lock (Events)
             {
-                Events.Add((eventData.EventName, eventData.Payload[0]?.ToString()));
-            }
-        }
-    }
-
-    private sealed class ErrorEventListener : EventListener
-    {
-        public List<string> Messages { get; } = new();
-
-        protected override void OnEventSourceCreated(EventSource eventSource)
-        {
-            if (eventSource.Name == "OpenTelemetry-Audit-Geneva")
-            {
-                EnableEvents(eventSource, EventLevel.Error);
-            }
-        }
-
-        protected override void OnEventWritten(EventWrittenEventArgs eventData)
-        {
-            lock (Messages)
-            {
-                Messages.Add(eventData.Payload[0]?.ToString());
+                Events.Add(eventData);
             }
         }
     }

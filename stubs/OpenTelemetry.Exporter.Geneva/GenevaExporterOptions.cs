@@ -7,7 +7,7 @@ namespace OpenTelemetry.Exporter.Geneva;
 public class GenevaExporterOptions
 {
     /// <summary>
-    /// "Endpoint=unix:PATH" writes to a Unix domain socket.
+    /// "Endpoint=unix:PATH" writes to a Unix domain socket; "EtwSession=NAME" to the EventSource NAME.
     /// </summary>
     public string ConnectionString { get; set; }
 
