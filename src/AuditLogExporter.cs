@@ -125,7 +125,7 @@ internal class AuditLogExporter : BaseExporter<LogRecord>
     {
         // Uses State when it is a key/value collection, otherwise StateValues. If both are null,
         // the loop in CopyAuditRecordFields throws.
-        var logState = (IReadOnlyCollection<KeyValuePair<string, object>>)logRecord.State ?? logRecord.StateValues;
+        var logState = logRecord.State as IReadOnlyCollection<KeyValuePair<string, object>> ?? logRecord.StateValues;
 
         var auditRecordDictionary = logState;
 
