@@ -34,30 +34,30 @@ internal class AuditLogExporter : BaseExporter<LogRecord>
     private static readonly IReadOnlyDictionary<string, byte> SecurityEventIndexMap = new Dictionary<string, byte>
     {
         // Reserved Index 0
-        [AuditSchema.Reserved] = (byte)0,
+        [AuditSchema.Reserved] = 0,
 
         // PartA Schema fields, Indexes 1-6
-        [".ver"] = (byte)1,
-        [".name"] = (byte)2,
-        [".time"] = (byte)3,
-        [".iKey"] = (byte)4,
-        ["dt.traceId"] = (byte)5,
-        ["dt.spanId"] = (byte)6,
+        [".ver"] = 1,
+        [".name"] = 2,
+        [".time"] = 3,
+        [".iKey"] = 4,
+        ["dt.traceId"] = 5,
+        ["dt.spanId"] = 6,
 
         // formerly Geneva's Part B Schema fields, Indexes 7-19
-        ["CustomData"] = (byte)7,
-        ["OperationName"] = (byte)8,
-        ["OperationCategories"] = (byte)9,
-        ["OperationCategoryDescription"] = (byte)10,
-        ["OperationResult"] = (byte)11,
-        ["OperationResultDescription"] = (byte)12,
-        ["OperationAccessLevel"] = (byte)13,
-        ["CallerIdentities"] = (byte)14,
-        ["CallerIpAddress"] = (byte)15,
-        ["CallerAccessLevels"] = (byte)16,
-        ["CallerAgent"] = (byte)17,
-        ["TargetResources"] = (byte)18,
-        ["OperationType"] = (byte)19,
+        ["CustomData"] = 7,
+        ["OperationName"] = 8,
+        ["OperationCategories"] = 9,
+        ["OperationCategoryDescription"] = 10,
+        ["OperationResult"] = 11,
+        ["OperationResultDescription"] = 12,
+        ["OperationAccessLevel"] = 13,
+        ["CallerIdentities"] = 14,
+        ["CallerIpAddress"] = 15,
+        ["CallerAccessLevels"] = 16,
+        ["CallerAgent"] = 17,
+        ["TargetResources"] = 18,
+        ["OperationType"] = 19,
     };
 
 
@@ -125,9 +125,7 @@ internal class AuditLogExporter : BaseExporter<LogRecord>
     {
         // Uses State when it is a key/value collection, otherwise StateValues. If both are null,
         // the loop in CopyAuditRecordFields throws.
-        var logState = logRecord.State as IReadOnlyCollection<KeyValuePair<string, object>> ?? logRecord.StateValues;
-
-        var auditRecordDictionary = logState;
+        var auditRecordDictionary = logRecord.State as IReadOnlyCollection<KeyValuePair<string, object>> ?? logRecord.StateValues;
 
         var buffer = PayloadBuffer.Value;
         // Built once per thread and cleared on reuse. Without the clear, optional fields from the
