@@ -21,11 +21,7 @@ public static class AuditLoggerExtensions
 
         AuditRecordValidator.ValidateAuditRecord(auditRecord);
 
-        var serializableTuple = AuditRecordSerializer.ConvertAuditRecordToTemplateFormat(auditRecord);
-
-        var messageTemplate = serializableTuple.messageTemplate;
-
-        var templateValues = serializableTuple.templateValues;
+        var (messageTemplate, templateValues) = AuditRecordSerializer.ConvertAuditRecordToTemplateFormat(auditRecord);
 
         // The exporter may run on this thread during the call and records any failure through the
         // shared exception handler.
