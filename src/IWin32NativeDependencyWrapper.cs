@@ -48,14 +48,14 @@ namespace OpenTelemetry.Audit.Geneva
         /// <summary>
         /// The returned SIDs point into an LSA buffer that this call does not free.
         /// </summary>
-        uint LsaEnumerateAccountsWithUserRight(LocalSecurityAuthorityPolicySafeHandle policyHandle, Win32DataTypes.LSA_UNICODE_STRING[] userRights, out SecurityIdentifierWrapper[] enumerationBuffer, out int countReturned);
+        uint LsaEnumerateAccountsWithUserRight(LocalSecurityAuthorityPolicySafeHandle policyHandle, Win32DataTypes.LSA_UNICODE_STRING[] userRights, out SecurityIdentifierWrapper[] sids, out int countReturned);
 
         /// <summary>
         /// On success both arrays hold count entries, index-aligned with the input SIDs.
         /// </summary>
         uint LsaLookupSids(LocalSecurityAuthorityPolicySafeHandle policyHandle, int count, nint securityIdentifiers, out Win32DataTypes.LSA_TRUST_INFORMATION[] domainList, out Win32DataTypes.LSA_TRANSLATED_NAME[] nameList);
 
-        int LsaLookupNames2(LocalSecurityAuthorityPolicySafeHandle policyHandle, uint flags, uint count, Win32DataTypes.LSA_UNICODE_STRING[] names, out nint referencedDomains, out SecurityIdentifierWrapper securityIdentifiers);
+        int LsaLookupNames2(LocalSecurityAuthorityPolicySafeHandle policyHandle, uint flags, uint count, Win32DataTypes.LSA_UNICODE_STRING[] names, out nint referencedDomains, out SecurityIdentifierWrapper sid);
 
         int LsaNtStatusToWinError(int ntstatus);
 

@@ -262,7 +262,7 @@ namespace OpenTelemetry.Audit.Geneva
                             // The domain entry address is Domains plus index times the struct
                             // size; for example, index 2 with a 24-byte struct lands 48 bytes past
                             // the start.
-                            nint lsaTrustInformationCurrent = (nint)lsaReferencedDomainList.Domains + (Marshal.SizeOf(typeof(Win32DataTypes.LSA_TRUST_INFORMATION)) * lsaTranslatedNameList[index].DomainIndex);
+                            nint lsaTrustInformationCurrent = lsaReferencedDomainList.Domains + (Marshal.SizeOf(typeof(Win32DataTypes.LSA_TRUST_INFORMATION)) * lsaTranslatedNameList[index].DomainIndex);
                             lsaDomainList[index] = (Win32DataTypes.LSA_TRUST_INFORMATION)Marshal.PtrToStructure(
                                 lsaTrustInformationCurrent,
                                 typeof(Win32DataTypes.LSA_TRUST_INFORMATION));
